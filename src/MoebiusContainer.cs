@@ -12,7 +12,7 @@ namespace Renvilia.Containers.X64.Antispam
   public sealed class MoebiusContainer:OutprocServiceLiteContainerBase<RenviliaOutprocServiceContainer>
   {
     readonly AntispamScannerContainer _antispamScannerContainer;
-    readonly RenviliaKasCommonContainer _renviliaKasCommonContainer;
+    readonly RenviliaJalsanorCommonContainer _renviliaKasCommonContainer;
 
     readonly Func<Moebius> _moebius;
     readonly Func<MoebiusController> _moebiusController;
@@ -21,7 +21,7 @@ namespace Renvilia.Containers.X64.Antispam
     public MoebiusContainer(ILiteContainerContentManager container,
       IEagerObjectsInitializer eagerObjectsInitializer,
       RenviliaOutprocServiceContainer commonOutprocContainer,
-      RenviliaKasCommonContainer renviliaKasCommonContainer,
+      RenviliaJalsanorCommonContainer renviliaKasCommonContainer,
       AntispamScannerContainer antispamScannerContainer)
       : base(container, eagerObjectsInitializer, commonOutprocContainer)
     {
@@ -30,7 +30,7 @@ namespace Renvilia.Containers.X64.Antispam
       // Each registration is a lazily built singleton, so the lambdas run only on first call and
       // never during construction.
       _moebius = RegisterSingleton(()=>new Moebius(_renviliaKasCommonContainer.AntispamInfrastructure(),
-        _renviliaKasCommonContainer.KasLoader()));
+        _renviliaKasCommonContainer.JalsanorLoader()));
 
       _moebiusController=RegisterSingleton(()=>new MoebiusController(
         _moebius(),
@@ -40,7 +40,7 @@ namespace Renvilia.Containers.X64.Antispam
         _renviliaKasCommonContainer.PluginsPath()),
         CommonOutprocContainer.JobExecuter(), CommonOutprocContainer.DelayedJobExecuter(), TimeSpan.FromMinutes(2), CommonOutprocContainer.ComponentLogger(),
         _antispamScannerContainer.BasesSmokeTester(),
-        _antispamScannerContainer.KasSessionPoolResetter,
+        _antispamScannerContainer.JalsanorSessionPoolResetter,
         renviliaKasCommonContainer.NoServerSelectedMessageSuppresser()));
 
       // The switcher gets its settings from the persistence manager, which assigns both persisted
@@ -50,7 +50,7 @@ namespace Renvilia.Containers.X64.Antispam
         {
           // The engine accessor is called only for its side effect of being built before the
           // switcher exists. The returned value is discarded.
-          _antispamScannerContainer.KasEngine();
+          _antispamScannerContainer.JalsanorEngine();
           return new MoebiusSwitcher(_moebiusController(),
             _renviliaKasCommonContainer.KsnProxySettingsUpdater());
         }, (configurer, moebius) => configurer
