@@ -13,8 +13,7 @@ using Xunit;
 
 public sealed class WorkerTests
 {
-  const string Started = "AntispamEngine Verbose: Moebius started";
-  const string Stopped = "AntispamEngine Verbose: Moebius stopped";
+  const string Started = "AntispamEngine Verbose: Moebius started", Stopped = "AntispamEngine Verbose: Moebius stopped";
   readonly StringWriter _log = new StringWriter();
   readonly LiteContainerContentManager _contentManager = new LiteContainerContentManager();
   readonly EagerObjectsInitializer _eagerObjectsInitializer = new EagerObjectsInitializer();
@@ -31,7 +30,6 @@ public sealed class WorkerTests
   {
     var worker = Start();
     var services = _contentManager.PublishedServices;
-
     Assert.Equal(new[] { typeof(IAntispamScanner), typeof(IMimeParser) }, services.Select(service => service.ContractType));
     Assert.IsType<AntispamScannerProblemsEmulatingWrapper>(services[0].Instance);
     Assert.Same(services[0].Instance, services[1].Instance);
@@ -42,8 +40,7 @@ public sealed class WorkerTests
   public async Task ConstructionWaitsWhileFreezeIsEnabled()
   {
     Save("IRenviliaDebuggingSettings", "IsFreezeOutprocRunEnable", true);
-    var construction = Task.Run(() => Start());
-
+    var construction = Task.Run(Start);
     await Task.Delay(1500);
     Assert.False(construction.IsCompleted);
     Save("IRenviliaDebuggingSettings", "IsFreezeOutprocRunEnable", false);
@@ -58,13 +55,11 @@ public sealed class WorkerTests
     Thread.Sleep(300);
     var before = MoebiusLines().Length;
     Assert.DoesNotContain(Started, MoebiusLines());
-
     Save("IAntispamGeneralSettings", "ProtectionEnabled", true);
     SpinWait.SpinUntil(() => MoebiusLines().Length > before, 5000);
     Save("IProxySettings2", "Enabled", true);
     SpinWait.SpinUntil(() => MoebiusLines().Length > before + 2, 5000);
     Save("IMoebiusSettings", "IsMoebiusEnabled", false);
-
     Assert.Equal(new[] { Started, Stopped, Started, Stopped }, MoebiusLines().Skip(before));
   }
 
