@@ -361,12 +361,13 @@ namespace Enterprise.Containers
     public PersistenceConfigurer<T> AddPersistedProperty<TSubset>(Expression<Func<TSubset>> property, bool saveChanges)
     {
       var propertyInfo = (PropertyInfo)((MemberExpression)property.Body).Member;
-      propertyInfo.SetValue(_instance, _configurationManager.Load<TSubset>());
+      Action assign = () => propertyInfo.SetValue(_instance, _configurationManager.Load<TSubset>());
+      assign();
       _subsetUpdatingNotifier.SubsetUpdated += subsetType =>
       {
         if (subsetType == typeof(TSubset))
         {
-          propertyInfo.SetValue(_instance, _configurationManager.Load<TSubset>());
+          assign();
         }
       };
       return this;
