@@ -53,9 +53,9 @@ namespace Renvilia.Containers.X64.Antispam
           _antispamScannerContainer.JalsanorEngine();
           return new MoebiusSwitcher(_moebiusController(),
             _renviliaKasCommonContainer.KsnProxySettingsUpdater());
-        }, (configurer, moebius) => configurer
-          .AddPersistedProperty(()=>moebius.AntispamGeneralSettings, false)
-          .AddPersistedProperty(()=>moebius.MoebiusSettings, false));
+        }, (configurer, moebiusSwitcher) => configurer
+          .AddPersistedProperty(()=>moebiusSwitcher.AntispamGeneralSettings, false)
+          .AddPersistedProperty(()=>moebiusSwitcher.MoebiusSettings, false));
 
       // Nothing else may request the switcher, so eager initialization forces its creation at
       // startup. Without it, the settings would never be applied and the check would never start.
