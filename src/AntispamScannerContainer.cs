@@ -201,7 +201,7 @@ namespace Renvilia.Containers.X64.Antispam
             // crash handling and the scanner memory policy.
             return new RenviliaOutprocServiceContainer(container,
                 eagerObjectsInitializer,
-                u => Resources.GetString_Antispam_UnhandledException(u),
+                exception => Resources.GetString_Antispam_UnhandledException(exception),
                 "AntispamEngine",
                 ProcessCrashHandlerGetterFactory.Create(FailedComponentId.Antispam),
                 shouldWriteOnlyErrors,
